@@ -147,6 +147,19 @@ internal sealed class ILoChannel : IAsyncDisposable
         }
     }
 
+    /// <summary>
+    /// Completes the queue and waits until the write loop has sent what it already holds; called
+    /// before <see cref="DisposeAsync"/>, which closes the transport first and so drops it.
+    /// </summary>
+    internal async Task FlushAsync()
+    {
+        writeQueue.Writer.TryComplete();
+        if (writeLoop != null)
+        {
+            await writeLoop.ConfigureAwait(false);
+        }
+    }
+
     public async ValueTask DisposeAsync()
     {
         // Completing the queue first lets ReadAllAsync end, so the write loop can finish once the
