@@ -110,16 +110,10 @@ internal static class Program
                 }
             }
 
+            Action<byte> key = verb == "down" ? session.KeyDown : session.KeyUp;
             foreach (var usage in usages)
             {
-                if (verb == "down")
-                {
-                    session.KeyDown(usage);
-                }
-                else
-                {
-                    session.KeyUp(usage);
-                }
+                key(usage);
             }
 
             return true;

@@ -14,6 +14,14 @@ public sealed class ProtocolTests
     private static readonly TimeSpan Probe = TimeSpan.FromMilliseconds(300);
     private static readonly byte[] CmdConnectWithKey = new byte[] { 0x02, 0x20 }.Concat(Encoding.ASCII.GetBytes(Key)).ToArray();
 
+    /// <summary>The generation 4 exchange that succeeds: hello, the Command connect with the key, Authenticated.</summary>
+    private static async Task AuthenticatesFirstAsync(LoopbackILo.Connection server)
+    {
+        await server.SendAsync(80);
+        Assert.Equal(CmdConnectWithKey, await server.ReceiveAsync());
+        await server.SendAsync(82);
+    }
+
     /// <summary>Negotiates the Command channel while <paramref name="server"/> plays the iLO, then closes.</summary>
     private static async Task<Handshake.HandshakeResult> NegotiateAsync(
         ILoGeneration generation, Func<LoopbackILo.Connection, Task> server, Func<CancellationToken, Task<bool>>? busyDecider = null)
@@ -32,12 +40,7 @@ public sealed class ProtocolTests
     [Fact]
     public async Task GenerationFourSendsTheKeyAfterTheServerHelloAndPassesTheReplyBack()
     {
-        var ok = await NegotiateAsync(ILoGeneration.V4OrEarlier, async server =>
-        {
-            await server.SendAsync(80);
-            Assert.Equal(CmdConnectWithKey, await server.ReceiveAsync());
-            await server.SendAsync(82);
-        });
+        var ok = await NegotiateAsync(ILoGeneration.V4OrEarlier, AuthenticatesFirstAsync);
         Assert.True(ok.Success);
 
         var noHello = await NegotiateAsync(ILoGeneration.V4OrEarlier, async server =>
@@ -69,12 +72,7 @@ public sealed class ProtocolTests
     [Fact]
     public async Task GenerationSixProbesForAServerThatSpeaksFirst()
     {
-        var speaksFirst = await NegotiateAsync(ILoGeneration.V6, async server =>
-        {
-            await server.SendAsync(80);
-            Assert.Equal(CmdConnectWithKey, await server.ReceiveAsync());
-            await server.SendAsync(82);
-        });
+        var speaksFirst = await NegotiateAsync(ILoGeneration.V6, AuthenticatesFirstAsync);
         Assert.Equal((true, ILoGeneration.V4OrEarlier), (speaksFirst.Success, speaksFirst.Generation));
 
         var silent = await NegotiateAsync(ILoGeneration.V6, async server =>
