@@ -164,9 +164,6 @@ internal static class Handshake
     {
         var hello = BuildClientHello(sessionKey, openCommand, channel);
         await transport.SendAsync(hello, cancellationToken).ConfigureAwait(false);
-        // This reply is read and discarded; the outcome is judged only from the frame held by
-        // receiveTask.
-        await transport.ReceiveAsync(cancellationToken).ConfigureAwait(false);
 
         var serverHello = await receiveTask.ConfigureAwait(false);
 

@@ -7,7 +7,7 @@ namespace ZalnoRel.ILo.Transport;
 /// <summary>
 /// A message-framed connection to one iLO channel. One call of <see cref="ReceiveAsync"/> returns one
 /// whole message, and receives that are pending at the same time are answered in the order they were
-/// called: the ILO5 handshake keeps two pending, and the first must get the first message.
+/// called.
 /// </summary>
 internal interface IILoTransport : IAsyncDisposable
 {

@@ -124,7 +124,7 @@ internal static class Program
         return channel;
     }
 
-    /// <summary>Waits for the 54-byte client hello and answers with two messages; null when refused.</summary>
+    /// <summary>Waits for the 54-byte client hello and answers with one message; null when refused.</summary>
     private static async Task<string?> HandshakeV5Async(WebSocket socket, string key)
     {
         var hello = await ReceiveAsync(socket).ConfigureAwait(false);
@@ -140,13 +140,11 @@ internal static class Program
         {
             Console.WriteLine($"{channel}: wrong key, denied");
             await SendAsync(socket, 81).ConfigureAwait(false);
-            await SendAsync(socket, 81).ConfigureAwait(false);
             return null;
         }
 
         Console.WriteLine($"{channel}: authenticated");
         await SendAsync(socket, 80).ConfigureAwait(false);
-        await SendAsync(socket, 82).ConfigureAwait(false);
         return channel;
     }
 

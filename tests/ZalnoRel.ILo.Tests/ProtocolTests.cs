@@ -31,7 +31,8 @@ public sealed class ProtocolTests
         var accept = ilo.AcceptAsync();
         await client.ConnectAsync(default);
         var serverDone = server(await accept);
-        var result = await Handshake.NegotiateAsync(ChannelType.Command, Key, client, generation, Probe, busyDecider);
+        var result = await Handshake.NegotiateAsync(ChannelType.Command, Key, client, generation, Probe, busyDecider)
+            .WaitAsync(TimeSpan.FromSeconds(10));
         await client.DisposeAsync();
         await serverDone;
         return result;
@@ -80,7 +81,6 @@ public sealed class ProtocolTests
             var hello = await server.ReceiveAsync();
             Assert.Equal(54, hello!.Length);
             await server.SendAsync(80);
-            await server.SendAsync(82);
         });
         Assert.Equal((true, ILoGeneration.V5OrLater), (silent.Success, silent.Generation));
     }
@@ -91,7 +91,6 @@ public sealed class ProtocolTests
         var refused = await NegotiateAsync(ILoGeneration.V5OrLater, async server =>
         {
             await server.ReceiveAsync();
-            await server.SendAsync(81);
             await server.SendAsync(81);
         });
         Assert.Equal((80, false), (refused.Result, refused.Success));

@@ -26,10 +26,9 @@ public sealed class SessionTests
             Assert.Equal((0, channelByte), (hello[16], hello[17]));
             Assert.Equal(Key, Encoding.ASCII.GetString(hello, 22, 32));
             await console.SendAsync(80);
-            await console.SendAsync(82);
         }
 
-        Assert.True(await connect);
+        Assert.True(await connect.WaitAsync(TimeSpan.FromSeconds(10)));
         return (session, console!);
     }
 
