@@ -19,7 +19,7 @@ internal static class ILoMouseReport
     /// <param name="displayHeight">Remote framebuffer height.</param>
     public static byte[] Build(int x, int y, int delta, byte buttonMask, int displayWidth, int displayHeight)
     {
-        var repo = new byte[8];
+        var report = new byte[8];
 
         if (displayWidth > 0 && displayHeight > 0)
         {
@@ -42,21 +42,21 @@ internal static class ILoMouseReport
         }
 
         // byte[0]=x_lo, byte[1]=x_hi
-        repo[0] = (byte)x;
-        repo[1] = (byte)(x >> 8);
+        report[0] = (byte)x;
+        report[1] = (byte)(x >> 8);
         // byte[2]=y_lo, byte[3]=y_hi
-        repo[2] = (byte)y;
-        repo[3] = (byte)(y >> 8);
+        report[2] = (byte)y;
+        report[3] = (byte)(y >> 8);
         
         // byte[6]: buttons and byte[7]: scroll
-        repo[6] = buttonMask;
+        report[6] = buttonMask;
         if (delta != 0)
         {
             // Only the sign of the delta is sent, so every wheel event scrolls by exactly one step
             // whatever its size.
-            repo[7] = (byte)(delta > 0 ? +1 : 0xFF); // scroll up = 0x01; scroll down = 0xFF (two's complement)
+            report[7] = (byte)(delta > 0 ? +1 : 0xFF); // scroll up = 0x01; scroll down = 0xFF (two's complement)
         }
 
-        return repo;
+        return report;
     }
 }
