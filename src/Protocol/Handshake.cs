@@ -1,4 +1,3 @@
-using ZalnoRel.ILo;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -111,15 +110,15 @@ internal static class Handshake
             return new HandshakeResult((byte)ServerStatus.HandshakeError, false, ILoGeneration.V4OrEarlier);
         }
 
-        // Channel -> hash command
-        IrcMessages.Commands hashCommand;
+        // Channel -> connect command
+        IrcMessages.Commands connectCommand;
         switch (channel)
         {
             case ChannelType.Command:
-                hashCommand = IrcMessages.Commands.CmdConnect;
+                connectCommand = IrcMessages.Commands.CmdConnect;
                 break;
             case ChannelType.RemoteConsole:
-                hashCommand = IrcMessages.Commands.RcConnect;
+                connectCommand = IrcMessages.Commands.RcConnect;
                 break;
             default:
                 return new HandshakeResult((byte)ServerStatus.HandshakeError, false, ILoGeneration.V4OrEarlier);
@@ -127,9 +126,9 @@ internal static class Handshake
 
         // The key is sent as raw ASCII after the two-byte command; any non-ASCII character is
         // replaced by the encoder rather than rejected.
-        var sessionHash = System.Text.Encoding.ASCII.GetBytes(sessionKey);
-        var hash = Protocol.IrcMessages.Build(hashCommand, sessionHash);
-        await transport.SendAsync(hash, cancellationToken).ConfigureAwait(false);
+        var sessionKeyBytes = System.Text.Encoding.ASCII.GetBytes(sessionKey);
+        var connectMessage = IrcMessages.Build(connectCommand, sessionKeyBytes);
+        await transport.SendAsync(connectMessage, cancellationToken).ConfigureAwait(false);
 
         var response = await transport.ReceiveAsync(cancellationToken).ConfigureAwait(false);
         // An empty reply is read as status 0, which is not Authenticated, so it counts as a
@@ -143,7 +142,7 @@ internal static class Handshake
             var seize = await busyDecider(cancellationToken).WaitAsync(cancellationToken).ConfigureAwait(false);
             if (seize)
             {
-                var seizeMsg = Protocol.IrcMessages.Build(IrcMessages.Commands.SeizeConnection, ReadOnlySpan<byte>.Empty);
+                var seizeMsg = IrcMessages.Build(IrcMessages.Commands.SeizeConnection, ReadOnlySpan<byte>.Empty);
                 await transport.SendAsync(seizeMsg, cancellationToken).ConfigureAwait(false);
                 response = await transport.ReceiveAsync(cancellationToken).ConfigureAwait(false);
                 status = response.Length > 0 ? response.Span[0] : (byte)0;
@@ -181,10 +180,10 @@ internal static class Handshake
     internal static byte[] BuildClientHello(string sessionKey, byte openCommand, ChannelType channel)
     {
         if (string.IsNullOrEmpty(sessionKey)) throw new ArgumentNullException(nameof(sessionKey));
-        var ascii = System.Text.Encoding.ASCII.GetByteCount(sessionKey);
+        var keyLength = System.Text.Encoding.ASCII.GetByteCount(sessionKey);
         // The count is of ASCII-encoded bytes, so the key must encode to exactly 32 bytes to fill
         // the tail of the packet.
-        if (ascii != 32) throw new ArgumentException($"invalid session key with length {ascii}");
+        if (keyLength != 32) throw new ArgumentException($"invalid session key with length {keyLength}");
 
         // layout: [0..16) zeros, [16] open byte, [17] channel byte, last 32 bytes session key
         var packed = new byte[54];
